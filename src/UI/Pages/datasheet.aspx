@@ -1,0 +1,1 @@
+<%@ Page Language="C#" Inherits="Autodesk.Productstream.Compass.Webserver.UI.Pages.DatasheetPage" %>
