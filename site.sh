@@ -30,7 +30,9 @@ http {
     }
 }
 CONF
-    fastcgi-mono-server4 /applications=/:"$top/src/UI" /socket=tcp:127.0.0.1:$fastcgi > "$run/mono.log" 2>&1 &
+    # the trace of the server's calls goes to .run/trace.log, new at each start
+    : > "$run/trace.log"
+    MONO_TRACE_LISTENER="$run/trace.log" fastcgi-mono-server4 /applications=/:"$top/src/UI" /socket=tcp:127.0.0.1:$fastcgi > "$run/mono.log" 2>&1 &
     echo $! > "$run/mono.pid"
     nginx -c "$run/nginx.conf"
     # the first request compiles the page

@@ -2,7 +2,6 @@
 // NuGet does not serve the toolkit here. Each extender writes a short self-contained script
 // that attaches to its target text box; attaching twice to the same element does nothing.
 using System;
-using System.Reflection;
 using System.Web;
 using System.Web.UI;
 
@@ -10,54 +9,21 @@ namespace AjaxControlToolkit
 {
     public abstract class ExtenderControlBase : Control
     {
-        private static readonly Type scriptManagerType = Type.GetType(
-            "System.Web.UI.ScriptManager, System.Web.Extensions, Version=4.0.0.0, Culture=neutral, PublicKeyToken=31bf3856ad364e35",
-            false);
-
         public string TargetControlID { get; set; }
 
         // Returns the script that attaches the extender to the element with the given client id.
         protected abstract string GetScript(string targetClientId);
 
-        private Control FindTarget()
-        {
-            if (NamingContainer == null || string.IsNullOrEmpty(TargetControlID))
-            {
-                return null;
-            }
-            return NamingContainer.FindControl(TargetControlID);
-        }
-
+        // The script is handed to the ScriptManager, which writes it after the form on a full
+        // load and runs it after the panel has been replaced on an async postback.
         protected override void OnPreRender(EventArgs e)
         {
             base.OnPreRender(e);
-            // The AJAX client inserts an updated panel with innerHTML, which does not run inline
-            // script tags, so during an async postback the script is also handed to the
-            // ScriptManager, which runs it after the panel has been replaced.
-            Control target = FindTarget();
-            if (target != null && scriptManagerType != null && Page != null)
+            Control target = string.IsNullOrEmpty(TargetControlID) ? null : NamingContainer.FindControl(TargetControlID);
+            if (target != null)
             {
-                object manager = scriptManagerType.GetMethod("GetCurrent", new Type[] { typeof(Page) })
-                    .Invoke(null, new object[] { Page });
-                if (manager != null && (bool)scriptManagerType.GetProperty("IsInAsyncPostBack").GetValue(manager, null))
-                {
-                    MethodInfo register = scriptManagerType.GetMethod("RegisterStartupScript",
-                        new Type[] { typeof(Control), typeof(Type), typeof(string), typeof(string), typeof(bool) });
-                    register.Invoke(null, new object[] { this, GetType(), ClientID, GetScript(target.ClientID), true });
-                }
+                ScriptManager.RegisterStartupScript(this, GetType(), ClientID, GetScript(target.ClientID), true);
             }
-        }
-
-        protected override void Render(HtmlTextWriter writer)
-        {
-            Control target = FindTarget();
-            if (target == null)
-            {
-                return;
-            }
-            writer.Write("<script type=\"text/javascript\">\n//<![CDATA[\n");
-            writer.Write(GetScript(target.ClientID));
-            writer.Write("\n//]]>\n</script>");
         }
 
         protected static string Js(string value)
