@@ -43,8 +43,8 @@ CONF
     echo "http://127.0.0.1:$port/Pages/datasheet.aspx?id=1"
     ;;
 stop)
-    [ -f "$run/nginx.pid" ] && kill "$(cat "$run/nginx.pid")" || true
-    [ -f "$run/mono.pid" ] && kill "$(cat "$run/mono.pid")" || true
+    [ -f "$run/nginx.pid" ] && kill "$(cat "$run/nginx.pid")" 2>/dev/null || true
+    [ -f "$run/mono.pid" ] && kill "$(cat "$run/mono.pid")" 2>/dev/null || true
     rm -f "$run/nginx.pid" "$run/mono.pid"
     ;;
 *)
