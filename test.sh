@@ -4,8 +4,8 @@ set -e
 cd "$(dirname "$0")"
 dotnet build Datasheet.slnx -nologo -v q
 packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
-./site.sh start > /dev/null
 trap './site.sh stop' EXIT
+./site.sh start > /dev/null
 status=0
 mono "$packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" tests/bin/Debug/Datasheet.Tests.dll > .run/tests.log 2>&1 || status=$?
 cat .run/tests.log
