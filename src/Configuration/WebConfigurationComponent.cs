@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Xml;
 
 namespace Autodesk.Productstream.Compass.Webserver.Configuration
@@ -19,14 +18,6 @@ namespace Autodesk.Productstream.Compass.Webserver.Configuration
         public string TypeString
         {
             get { return node.Name; }
-        }
-
-        /// <summary>
-        /// The configuration node, for the parts that read more of it.
-        /// </summary>
-        public XmlElement Node
-        {
-            get { return node; }
         }
 
         protected string GetAttribute(string name)
