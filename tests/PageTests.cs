@@ -80,7 +80,8 @@ namespace Datasheet.Tests
 
         private static string Text(string page, string name)
         {
-            return HttpUtility.HtmlDecode(Field(page, name).Substring(Field(page, name).IndexOf('>') + 1));
+            string field = Field(page, name);
+            return HttpUtility.HtmlDecode(field.Substring(field.IndexOf('>') + 1));
         }
 
         private static string ShortDate(int year, int month, int day)
