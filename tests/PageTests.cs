@@ -18,6 +18,8 @@ namespace Datasheet.Tests
         private static readonly string Site = "http://127.0.0.1:" +
             (Environment.GetEnvironmentVariable("DATASHEET_PORT") ?? "8080") + "/Pages/";
 
+        private static readonly string TraceLog = Path.Combine(ElementTests.WebRoot, "..", "..", ".run", "trace.log");
+
         private readonly HttpClient client = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() });
 
         private string Get(int id)
@@ -134,6 +136,14 @@ namespace Datasheet.Tests
         }
 
         [Fact]
+        public void CheckBoxShowsAFlagWithoutWritingIt()
+        {
+            // DONE holds the text 1
+            Assert.Contains("checked", Field(Get(4), "DONE"));
+            Assert.DoesNotContain("UpdateField DONE", File.ReadAllText(TraceLog));
+        }
+
+        [Fact]
         public void EditedTextIsStoredAndDependentFieldRedrawn()
         {
             string page = Get(1);
@@ -202,10 +212,9 @@ namespace Datasheet.Tests
         [Fact]
         public void ChangedIdentDeletesTheTemporaryKeys()
         {
-            string trace = Path.Combine(ElementTests.WebRoot, "..", "..", ".run", "trace.log");
             Post(4, Get(4), "IDENT", new Dictionary<string, string> { { "internal_IDENT", "ID-7" } });
             Assert.Equal("ID-7", Value(Get(4), "IDENT"));
-            string log = File.ReadAllText(trace);
+            string log = File.ReadAllText(TraceLog);
             Assert.Contains("___DeleteTempKey(IDENT_VIEW IDENT ID-2001)", log);
             Assert.Contains("___DeleteTempKey(IDENT_VIEW FILE_NAME ID-2001)", log);
         }

@@ -95,6 +95,7 @@ namespace DataServer
             {
                 throw new COMException("The field cannot be updated: " + field, WebServer.ErrorInvalidArgument);
             }
+            Trace.WriteLine("UpdateField " + field + "=" + value, "DataServer");
             DataColumn column = table.Columns[field];
             if (value == null || (value is string && ((string)value).Length == 0))
             {

@@ -562,11 +562,9 @@ namespace Autodesk.Productstream.Compass.Webserver.UI.Pages
                 else if (internalField.IsInvisible(internalRecord))
                     return;
 
-                // DoUpdate loads the record text into LastValue and Value. UpdateField then
+                // DoUpdate loads the record's value into LastValue and Value. UpdateField then
                 // normally finds no change; the exception is an empty obligatory field, which it
-                // resets. If a subclass formats Value differently from the record text
-                // (CheckBoxField reports "True"/"False"), the two strings can differ here, and the
-                // value is then written back during construction.
+                // resets.
                 DoUpdate();
                 UpdateField();
 
@@ -1648,9 +1646,10 @@ namespace Autodesk.Productstream.Compass.Webserver.UI.Pages
             {
                 base.DoUpdate();
                 // The record text is trimmed, so surrounding blanks do not affect the checked
-                // state or the change comparison.
-                LastValue = Text.Trim();
-                Value = LastValue;
+                // state. LastValue takes the box's own form ("True"/"False"), so a record that
+                // holds 1 or Y is not written back when nothing was changed.
+                Value = Text.Trim();
+                LastValue = Value;
             }
 
             protected override IPostBackDataHandler internalHandler
