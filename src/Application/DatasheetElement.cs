@@ -243,7 +243,7 @@ namespace Autodesk.Productstream.Compass.Webserver.Application
                 doNotify = true;
             }
             else if (dataRefresh == UpdateStates.STATE_REFRESH ||
-                !datasheetView.IsReadOnly)
+                !IsReadOnly)
             {
                 base.DoRefresh();
                 doNotify = false;

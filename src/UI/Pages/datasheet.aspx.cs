@@ -674,7 +674,7 @@ namespace Autodesk.Productstream.Compass.Webserver.UI.Pages
                     if (internalField.Height > 1)
                         return Unit.Point(internalField.Height * internalUser.YOffset);
                     
-                    return Unit.Pixel(internalUser.YOffset);
+                    return Unit.Point(internalUser.YOffset);
                 }
             }
 
@@ -1339,10 +1339,10 @@ namespace Autodesk.Productstream.Compass.Webserver.UI.Pages
                     }
                     else
                     {
-                        // The multi-line layout takes Rows from the configured Width and Columns
-                        // from the configured Height.
-                        internalInput.Rows = internalField.Width;
-                        internalInput.Columns = internalField.Height;
+                        // The multi-line layout takes Rows from the configured Height and Columns
+                        // from the configured Width.
+                        internalInput.Rows = internalField.Height;
+                        internalInput.Columns = internalField.Width;
                         internalInput.Style[HtmlTextWriterStyle.Overflow] = "auto";
                     }
                 }
