@@ -381,21 +381,21 @@ namespace Autodesk.Productstream.Compass.Webserver.Application
                 return;
             }
 
-            WebRecord w = fSel.GetRecordAt(0);
+            WebRecord record = fSel.GetRecordAt(0);
             switch (Operation)
             {
                 case NotifyOperator.NOTIFY_OBLIGATORY:
                     // Only the first violating field is reported before the exception stops the
                     // save; later fields are not checked.
                     foreach (DatasheetView.Field fi in Fields)
-                        if (fi.IsObligatoryViolation(w))
+                        if (fi.IsObligatoryViolation(record))
                         {
-                            fi.ObligatoryViolation(w.Folder, this, String.Empty);
+                            fi.ObligatoryViolation(record.Folder, this, String.Empty);
                             throw new COMException("Obligatory Field Violation of Field " + fi.FieldValue);
                         }
                     break;
                 default:
-                    if (w == null)
+                    if (record == null)
                         /* no active record */
                         return;
                     // The table name is matched case-insensitively against this view's folder;

@@ -136,7 +136,7 @@ namespace Autodesk.Productstream.Compass.Webserver.UI.Pages
             using (ITracer trace = datasheetElement.Application.Tracer.BeginTrace("datasheet.aspx", "CreateFields", Trace))
             {
                 //keep track of the TabIndex to set the TabIndex property of every field. The TabIndex is incremented for every
-                //edible field.
+                //editable field.
                 short tabIndex = 0;
 
                 //we have to use a dictonary here because not all DatasheetFields are in the fields list, therefore the
@@ -146,7 +146,7 @@ namespace Autodesk.Productstream.Compass.Webserver.UI.Pages
                 foreach (DatasheetView.Field field in datasheetView.Fields)
                 {
                     DatasheetControl datasheetControl = null;
-                    bool isEdibleField = false;
+                    bool isEditableField = false;
                     // Without a record, no field controls are created at all.
                     if (this.pageRecord != null && !field.IsInvisible(ViewElement, pageRecord.Folder))
                     {
@@ -159,11 +159,11 @@ namespace Autodesk.Productstream.Compass.Webserver.UI.Pages
                                     datasheetControl = new DateInputField(this, field);
                                 else
                                     datasheetControl = new InputField(this, field);
-                                isEdibleField = true;
+                                isEditableField = true;
                                 break;
                             case EditProperties.edpCheckbox:
                                 datasheetControl = new CheckBoxField(this, field);
-                                isEdibleField = true;
+                                isEditableField = true;
                                 break;
                             case EditProperties.edpImage:
                                 datasheetControl = new ImageField(this, field);
@@ -173,19 +173,19 @@ namespace Autodesk.Productstream.Compass.Webserver.UI.Pages
                                 break;
                             case EditProperties.edpEditDropdown:
                                 datasheetControl = new EditDropDownField(this, field);
-                                isEdibleField = true;
+                                isEditableField = true;
                                 break;
                             case EditProperties.edpDropdown:
                                 datasheetControl = new DropDownField(this, field);
-                                isEdibleField = true;
+                                isEditableField = true;
                                 break;
                             case EditProperties.edpReadOnly:
                                 datasheetControl = new LabelField(this, field);
                                 break;
                         }
-                        // Every branch that sets isEdibleField also creates a control, so
+                        // Every branch that sets isEditableField also creates a control, so
                         // datasheetControl is never null here.
-                        if (isEdibleField)
+                        if (isEditableField)
                         {
                             ++tabIndex;
                             datasheetControl.TabIndex = tabIndex;
@@ -218,9 +218,9 @@ namespace Autodesk.Productstream.Compass.Webserver.UI.Pages
                         controls.Add(keyVal.Value);
                     }
 
-                    Button _trigger = new Button();
-                    _trigger.Visible = false;
-                    controls.Add(_trigger);
+                    Button trigger = new Button();
+                    trigger.Visible = false;
+                    controls.Add(trigger);
                 }
 
                 // This is set only after all controls have been added, so it stays null when no
@@ -462,17 +462,17 @@ namespace Autodesk.Productstream.Compass.Webserver.UI.Pages
                         ResetValue();
                         return;
                     }
-                    IWebViewBase tmpViewElement = internalPage.ViewElement;
+                    IWebViewBase viewElement = internalPage.ViewElement;
                     // The record is written first, and only then is the parent view told that this
                     // view changed, so whatever reacts to the notification sees the new value.
                     updateFolder(Value);
-                    tmpViewElement.Parent.NotifyChildChanged(tmpViewElement);
+                    viewElement.Parent.NotifyChildChanged(viewElement);
                     //>> BEGIN IDENT_IUT_KEY
                     if (internalField.FieldValue == "IDENT" && !IDENTDeleted)
                     {
                         string activeIdenDB = internalPage.pageRecord.Folder.Substitute("#(INI:#(CfgAttribute:IdentityFolder):DBView)");
-                        internalPage.pageRecord.Folder.CallFunction(tmpViewElement, "___DeleteTempKey", activeIdenDB + " IDENT " + LastValue, "");
-                        internalPage.pageRecord.Folder.CallFunction(tmpViewElement, "___DeleteTempKey", activeIdenDB + " FILE_NAME " + LastValue, "");
+                        internalPage.pageRecord.Folder.CallFunction(viewElement, "___DeleteTempKey", activeIdenDB + " IDENT " + LastValue, "");
+                        internalPage.pageRecord.Folder.CallFunction(viewElement, "___DeleteTempKey", activeIdenDB + " FILE_NAME " + LastValue, "");
                         IDENTDeleted = true;
                     }
                     //<< END IDENT_IUT_KEY
@@ -1265,7 +1265,7 @@ namespace Autodesk.Productstream.Compass.Webserver.UI.Pages
 
                 int fieldLength = -1;
                 int fieldDec = -1;
-                GetFieldValue(ref fieldLength, ref fieldDec);
+                GetFieldLength(ref fieldLength, ref fieldDec);
 
                 if (IsFieldUpdateable)
                 {
@@ -1274,33 +1274,33 @@ namespace Autodesk.Productstream.Compass.Webserver.UI.Pages
                     switch (EditFormat)
                     {
                         case FieldFormat.doubleFloat:
-                            FilteredTextBoxExtender fe = new FilteredTextBoxExtender();
+                            FilteredTextBoxExtender floatFilter = new FilteredTextBoxExtender();
                             // Digits plus "+", "-" and "." are allowed. The order and count of
                             // those signs are not checked here.
-                            fe.FilterType = FilterTypes.Custom | FilterTypes.Numbers;
-                            fe.ValidChars = "+-.";
-                            _extender = fe;
+                            floatFilter.FilterType = FilterTypes.Custom | FilterTypes.Numbers;
+                            floatFilter.ValidChars = "+-.";
+                            _extender = floatFilter;
                             break;
                         case FieldFormat.integerFloat:
-                            FilteredTextBoxExtender ife = new FilteredTextBoxExtender();
-                            ife.FilterType = FilterTypes.Custom | FilterTypes.Numbers;
-                            ife.ValidChars = "+-";
-                            _extender = ife;
+                            FilteredTextBoxExtender integerFilter = new FilteredTextBoxExtender();
+                            integerFilter.FilterType = FilterTypes.Custom | FilterTypes.Numbers;
+                            integerFilter.ValidChars = "+-";
+                            _extender = integerFilter;
                             break;
                         case FieldFormat.onlyUppers:
-                            FilteredTextBoxExtender ffe = new FilteredTextBoxExtender();
-                            ffe.FilterType = FilterTypes.UppercaseLetters;
-                            _extender = ffe;
+                            FilteredTextBoxExtender upperFilter = new FilteredTextBoxExtender();
+                            upperFilter.FilterType = FilterTypes.UppercaseLetters;
+                            _extender = upperFilter;
                             break;
                         case FieldFormat.variousUppers:
-                            FilteredTextBoxExtender fne = new FilteredTextBoxExtender();
-                            fne.FilterType = FilterTypes.UppercaseLetters | FilterTypes.Numbers;
-                            _extender = fne;
+                            FilteredTextBoxExtender upperDigitFilter = new FilteredTextBoxExtender();
+                            upperDigitFilter.FilterType = FilterTypes.UppercaseLetters | FilterTypes.Numbers;
+                            _extender = upperDigitFilter;
                             break;
                         case FieldFormat.anyCase:
-                            FilteredTextBoxExtender fw = new FilteredTextBoxExtender();
-                            fw.FilterType = FilterTypes.LowercaseLetters | FilterTypes.UppercaseLetters;
-                            _extender = fw;
+                            FilteredTextBoxExtender letterFilter = new FilteredTextBoxExtender();
+                            letterFilter.FilterType = FilterTypes.LowercaseLetters | FilterTypes.UppercaseLetters;
+                            _extender = letterFilter;
                             break;
                     }
 
@@ -1348,7 +1348,7 @@ namespace Autodesk.Productstream.Compass.Webserver.UI.Pages
                 }
             }
 
-            private void GetFieldValue(ref int fieldLength, ref int fieldDec)
+            private void GetFieldLength(ref int fieldLength, ref int fieldDec)
             {
                 if (internalFolder != null)
                 {
