@@ -225,7 +225,6 @@ namespace Autodesk.Productstream.Compass.Webserver.Application
             // base.DoRefresh.
             if (dataRefresh == UpdateStates.STATE_UPDATE)
             {
-                dataRefresh = UpdateStates.STATE_UPDATE;
                 // An empty substituted where makes the next SubstitutedWhere read return an empty
                 // string instead of recomputing it.
                 SubstitutedWhere = String.Empty; // make sure a requery is forced!

@@ -602,8 +602,7 @@ namespace Autodesk.Productstream.Compass.Webserver.UI.Pages
                 // size.
                 if (internalPage.IsBrowserIE6)
                 {
-                    ControlStyle.BorderWidth = new Unit(1);
-                    ControlStyle.BorderWidth = new Unit(1);
+                    ControlStyle.BorderWidth = new Unit(pageBorderSize);
                     ControlStyle.BorderColor = Utils.BorderColor;
                 }
                 else
