@@ -315,7 +315,7 @@ namespace Autodesk.Productstream.Compass.Webserver.Application
         /// <summary>
         /// Gets a boolean determining whether or not the view is read only
         /// </summary>
-        public bool IsReadOnly
+        public new bool IsReadOnly
         {
             get
             {

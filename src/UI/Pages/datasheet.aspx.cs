@@ -871,10 +871,10 @@ namespace Autodesk.Productstream.Compass.Webserver.UI.Pages
 
             #endregion
 
-            #region missing Private Fields
+            #region Backing Fields
 
             private Label _label;
-            public DatasheetControl _depends;
+            private DatasheetControl _depends;
             protected short tabIndex;
             private Boolean _isUpdateable;
             private Boolean _updateableHandled;
